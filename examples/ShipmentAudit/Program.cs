@@ -30,7 +30,7 @@ static DataTable Row(params object[] namesAndValues)
 {
     var table = new DataTable();
     for (int i = 0; i < namesAndValues.Length; i += 2)
-        table.Columns.Add((string)namesAndValues[i]);
+        table.Columns.Add((string)namesAndValues[i], typeof(object));
     var row = table.NewRow();
     for (int i = 0; i < namesAndValues.Length; i += 2)
         row[i / 2] = namesAndValues[i + 1];
