@@ -18,13 +18,14 @@ namespace Cloud.Public.Entity
 
         public static void Add(string userName, int menuId, EnumLogType2 type, string billId, string billCode, DateTime date, string json, string comment)
         {
+            DateTime now = DateTime.Now;
             string folder = Path.Combine(AppContext.BaseDirectory, "Log");
-            string line = string.Join("\t", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), userName, menuId, type, billId, billCode,
+            string line = string.Join("\t", now.ToString("yyyy-MM-dd HH:mm:ss"), userName, menuId, type, billId, billCode,
                 date.ToString("yyyy-MM-dd HH:mm:ss"), json, comment);
             lock (FileLock)
             {
                 Directory.CreateDirectory(folder);
-                File.AppendAllText(Path.Combine(folder, DateTime.Now.ToString("yyyyMMdd") + ".log"), line + Environment.NewLine);
+                File.AppendAllText(Path.Combine(folder, now.ToString("yyyyMMdd") + ".log"), line + Environment.NewLine);
             }
         }
     }
