@@ -14,7 +14,7 @@ IF OBJECT_ID('tempdb..#JST_RetSell')<>0 drop table #JST_RetSell;
 UPDATE [dbo].[BRILARO_JST_RetSell] SET isout=0 
 WHERE ISNULL(isout, 0)=10 
 AND ISNULL(outsetid,'')=''
-AND DATEDIFF(HOUR,CONVERT(DATETIME,modified),GETDATE())>1 ;
+AND DATEDIFF(HOUR,ISNULL(outdate,CONVERT(DATETIME,modified)),GETDATE())>1 ;
 
 SELECT 
 	a.[order_key],
@@ -35,7 +35,7 @@ ORDER BY
     A.modified desc
                 
 --将单据状态锁定，避免生成重复
-UPDATE BRILARO_JST_RetSell SET isout=10 WHERE EXISTS (SELECT TOP 1 1 FROM #JST_RetSell B WHERE B.[order_key]=BRILARO_JST_RetSell.[order_key] AND B.io_id=BRILARO_JST_RetSell.io_id);
+UPDATE BRILARO_JST_RetSell SET isout=10,outdate=GETDATE() WHERE EXISTS (SELECT TOP 1 1 FROM #JST_RetSell B WHERE B.[order_key]=BRILARO_JST_RetSell.[order_key] AND B.io_id=ISNULL(BRILARO_JST_RetSell.io_id,0));
 SELECT * FROM #JST_RetSell;
 ";
 
@@ -177,7 +177,7 @@ WHERE A.[order_key]=@order_key and isnull(A.io_id,0)=@io_id AND ISNULL(A.isout, 
         // 更新出库取消等状态
         public void EditOutindentState(DbBase db, object data)
         {
-            var cmdtxt = @"UPDATE [dbo].BRILARO_JST_RETSell SET isout =@isout,[outdate]=GETDATE(),[outsetid]=@outsetid,outgetid=@outgetid WHERE [order_key]=@order_key and [io_id] = @io_id";
+            var cmdtxt = @"UPDATE [dbo].BRILARO_JST_RETSell SET isout =@isout,[outdate]=GETDATE(),[outsetid]=@outsetid,outgetid=@outgetid WHERE [order_key]=@order_key and ISNULL([io_id],0) = @io_id";
             ((DbFactory)db).Execute(cmdtxt, data);
         }
 
@@ -192,9 +192,9 @@ WHERE A.[order_key]=@order_key and isnull(A.io_id,0)=@io_id AND ISNULL(A.isout, 
         public void SetOutindentsetSub(DbBase db,string id,string code)
         {
             var cmdtxt = @"--款式明细
-INSERT INTO dbo.u_outindentstyle(id,code,boxid,style_id,nums,j_cost,x_price,discount,s_price,comment)
+INSERT INTO dbo.u_outindentstyle(id,code,boxid,style_id,nums,j_cost,j_price,x_price,discount,s_price,comment)
 SELECT dbo.func_newid() AS id,@code AS code,boxid,style_id,a.nums,a.j_cost,
-	a.x_price,a.discount,a.s_price,a.comment
+	a.j_price,a.x_price,a.discount,a.s_price,a.comment
 FROM dbo.u_outindentsetstyle a
 WHERE a.code=@id;
 

@@ -29,7 +29,7 @@ ISNULL(isout, 0) = 1
 AND ISNULL(outsetid,'') !=''
 AND ISNULL(retailid,'')=''
 AND ISNULL(isretail, 0)=10 
-AND DATEDIFF(HOUR,CONVERT(DATETIME,modified),GETDATE())>1 ;
+AND DATEDIFF(HOUR,ISNULL(retaildate,CONVERT(DATETIME,modified)),GETDATE())>1 ;
 
 SELECT 
 	a.[order_key],
@@ -50,7 +50,7 @@ ORDER BY
     A.modified desc
                 
 --将单据状态锁定，避免生成重复
-UPDATE LZJ_JST_RetSell SET isretail=10 WHERE EXISTS (SELECT TOP 1 1 FROM #JST_RetRetail B WHERE B.[order_key]=LZJ_JST_RetSell.[order_key] AND B.io_id=LZJ_JST_RetSell.io_id);
+UPDATE LZJ_JST_RetSell SET isretail=10,retaildate=GETDATE() WHERE EXISTS (SELECT TOP 1 1 FROM #JST_RetRetail B WHERE B.[order_key]=LZJ_JST_RetSell.[order_key] AND B.io_id=ISNULL(LZJ_JST_RetSell.io_id,0));
 SELECT * FROM #JST_RetRetail;
 "; 
      return db.QueryTable(sql);
@@ -208,7 +208,7 @@ SELECT * FROM #JST_RetRetail;
 
         public void EditJSTRetRetailState(DbBase db, object data)
         {
-            db.Execute(@"UPDATE [dbo].LZJ_JST_RETSell SET isretail =@isretail,[retaildate]=GETDATE(),[retailid]=@retailid WHERE [order_key]=@order_key and [io_id] = @io_id", data);
+            db.Execute(@"UPDATE [dbo].LZJ_JST_RETSell SET isretail =@isretail,[retaildate]=GETDATE(),[retailid]=@retailid WHERE [order_key]=@order_key and ISNULL([io_id],0) = @io_id", data);
         }
         #endregion
 
@@ -216,7 +216,7 @@ SELECT * FROM #JST_RetRetail;
 
         public void BackJSTRetRetailState(DbBase db, object data)
         {
-            db.Execute(@"UPDATE [dbo].LZJ_JST_RETSell SET isretail =0 WHERE [order_key]=@order_key and [io_id] = @io_id", data);
+            db.Execute(@"UPDATE [dbo].LZJ_JST_RETSell SET isretail =0 WHERE [order_key]=@order_key and ISNULL([io_id],0) = @io_id", data);
         }
         #endregion
     }

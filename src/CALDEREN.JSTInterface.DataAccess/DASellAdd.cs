@@ -15,7 +15,7 @@ IF OBJECT_ID('tempdb..#JST_Sell')<>0 drop table #JST_Sell;
 UPDATE [dbo].[BRILARO_JST_Sell] SET issell=0 
 WHERE ISNULL(issell, 0)=10 
 AND ISNULL(sellid,'')=''
-AND DATEDIFF(HOUR,CONVERT(DATETIME,modified),GETDATE())>1 ;
+AND DATEDIFF(HOUR,ISNULL(selldate,CONVERT(DATETIME,modified)),GETDATE())>1 ;
 
 SELECT 
 	a.[order_key],
@@ -36,7 +36,7 @@ ORDER BY
     A.modified desc
                 
 --将单据状态锁定，避免生成重复
-UPDATE BRILARO_JST_Sell SET issell=10 WHERE EXISTS (SELECT TOP 1 1 FROM #JST_Sell B WHERE B.[order_key]=BRILARO_JST_Sell.[order_key] AND B.io_id=BRILARO_JST_Sell.io_id);
+UPDATE BRILARO_JST_Sell SET issell=10,selldate=GETDATE() WHERE EXISTS (SELECT TOP 1 1 FROM #JST_Sell B WHERE B.[order_key]=BRILARO_JST_Sell.[order_key] AND B.io_id=ISNULL(BRILARO_JST_Sell.io_id,0));
 SELECT * FROM #JST_Sell;
 ";
 
@@ -244,7 +244,7 @@ SELECT * FROM #JST_Sell;
         // 更新加工发货是否生成状态
         public void Edit_JST_SellState(DbBase db, object data)
         {
-            var cmdtxt = @"UPDATE [dbo].BRILARO_JST_Sell SET ISSell =@ISSell,[selldate]=GETDATE(),[sellid]=@sellid WHERE [order_key]=@order_key and [io_id] = @io_id";
+            var cmdtxt = @"UPDATE [dbo].BRILARO_JST_Sell SET ISSell =@ISSell,[selldate]=GETDATE(),[sellid]=@sellid WHERE [order_key]=@order_key and ISNULL([io_id],0) = @io_id";
             ((DbFactory)db).Execute(cmdtxt, data);
         }
 

@@ -11,6 +11,17 @@ namespace CALDEREN.JSTInterface.DataAccess.Tests
         private const string Style = "GROUP BY D.style_id";
         private const string Sku = "GROUP BY D.[id]";
 
+        /// <summary>
+        /// A source row is locked with its lock time, a stale lock is aged from that time, and the lock and the
+        /// state update find a row whose io_id is NULL under the 0 the selection gave it.
+        /// </summary>
+        private void AssertLockedByKey(int source, string table, string lockTime, int state)
+        {
+            Assert.Contains("DATEDIFF(HOUR,ISNULL(" + lockTime + ",CONVERT(DATETIME,modified)),GETDATE())>1", Server.Commands[source].Text);
+            Assert.Contains("B.io_id=ISNULL(" + table + ".io_id,0))", Server.Commands[source].Text);
+            Assert.EndsWith("WHERE [order_key]=@order_key and ISNULL([io_id],0) = @io_id", Server.Commands[state].Text);
+        }
+
         [Fact]
         public void Log_WritesInterfaceCallAndProgress()
         {
@@ -119,8 +130,9 @@ namespace CALDEREN.JSTInterface.DataAccess.Tests
                 () => dao.Get_JST_SellSummany(Db, "B1"), b => dao.Update_JST_Summany(Db, b, "B1"));
             dao.Edit_JST_SellState(Db, new { ISSell = 1, sellid = "B1", order_key = "K1", io_id = 0 });
 
-            Expect("UPDATE BRILARO_JST_Sell SET issell=10", "A.[order_key]=@order_key", "INSERT INTO [u_sell] ", Style, "INSERT INTO [u_sellstyle] ",
+            Expect("UPDATE BRILARO_JST_Sell SET issell=10,selldate=GETDATE() WHERE", "A.[order_key]=@order_key", "INSERT INTO [u_sell] ", Style, "INSERT INTO [u_sellstyle] ",
                 Sku, "INSERT INTO [u_sellsub] ", "FROM\n                                    u_sellsub", "UPDATE [u_sell] SET", "UPDATE [dbo].BRILARO_JST_Sell SET ISSell");
+            AssertLockedByKey(0, "BRILARO_JST_Sell", "selldate", 9);
             Assert.Equal("K1", Param(1, "order_key"));
             Assert.Equal(10, Param(1, "issell"));
             Assert.Equal("INSERT INTO [u_sell] ([bill],[cz_id],[id]) VALUES (@bill,@cz_id,@id)", Server.Commands[2].Text);
@@ -144,9 +156,11 @@ namespace CALDEREN.JSTInterface.DataAccess.Tests
             Assert.Equal("TH1", dao.getOutindentset(Db, "B1").GetString("code"));
             dao.SetOutindentsetSub(Db, "B1", "G1");
 
-            Expect("UPDATE BRILARO_JST_RetSell SET isout=10", "ISNULL(A.isout, 0)=@isout", "INSERT INTO [u_outindentset] ", Style,
+            Expect("UPDATE BRILARO_JST_RetSell SET isout=10,outdate=GETDATE() WHERE", "ISNULL(A.isout, 0)=@isout", "INSERT INTO [u_outindentset] ", Style,
                 "INSERT INTO [u_outindentsetstyle] ", Sku, "INSERT INTO [u_outindentsetsub] ", "u_outindentsetsub\n", "UPDATE [u_outindentset] SET",
                 "UPDATE [dbo].BRILARO_JST_RETSell SET isout", "select * from u_outindentset", "INSERT INTO u_outindentsub");
+            AssertLockedByKey(0, "BRILARO_JST_RetSell", "outdate", 9);
+            Assert.Contains("a.j_cost,\n\ta.j_price,a.x_price,", Server.Commands[11].Text);
             Assert.Equal(10, Param(1, "isout"));
             Assert.Equal("G1", Param(9, "outgetid"));
             Assert.Equal("B1", Param(11, "id"));
@@ -182,7 +196,7 @@ namespace CALDEREN.JSTInterface.DataAccess.Tests
 
             string source = returns ? "LZJ_JST_RetSell" : "LZJ_JST_Sell";
             string bill = returns ? "u_outindentset" : "u_sell";
-            var sent = new List<string> { "UPDATE " + source + " SET isretail=10", "[dbo].[" + bill + "] A", "INSERT INTO [u_retail] ",
+            var sent = new List<string> { "UPDATE " + source + " SET isretail=10,retaildate=GETDATE() WHERE", "[dbo].[" + bill + "] A", "INSERT INTO [u_retail] ",
                 "[dbo].[" + bill + "style] A", "INSERT INTO [u_retailstyle] ", "[dbo].[" + bill + "sub] A", "INSERT INTO [u_retailsub] ",
                 "from u_retailsub where code=@code",
                 "UPDATE [u_retail] SET [znums]=@znums,[spsums]=@spsums,[jcsums]=@jcsums,[xpsums]=@xpsums,[jpsums]=@jpsums,[real_pay]=@real_pay WHERE [id]=@w_id",
@@ -190,6 +204,9 @@ namespace CALDEREN.JSTInterface.DataAccess.Tests
             if (returns)
                 sent.Add("SET isretail =0 WHERE");
             Expect(sent.ToArray());
+            AssertLockedByKey(0, source, "retaildate", 9);
+            if (returns)
+                AssertLockedByKey(0, source, "retaildate", 10);
             Assert.Equal(returns ? "TH1" : "FH1", Param(1, returns ? "u_outset_code" : "u_sell_code"));
             Assert.Equal(returns ? "T1" : "S1", Param(5, returns ? "u_outset_id" : "u_sell_id"));
             Assert.Equal("B1", Param(7, "code"));
@@ -304,6 +321,7 @@ namespace CALDEREN.JSTInterface.DataAccess.Tests
             Assert.Equal("TS1", Param(1, "tsid"));
             Assert.Equal("TF1", Param(1, "tfid"));
             Assert.Contains("INSERT INTO u_sellstyle", Server.Commands[3].Text);
+            Assert.Contains("MAX(a.j_cost),\n\tMAX(a.j_price),MAX(a.x_price),", Server.Commands[3].Text);
             Assert.Contains("INSERT INTO u_sellsub", Server.Commands[4].Text);
             Assert.Equal("S1", Param(4, "code"));
             Assert.Equal(30m, Param(6, "spsums"));

@@ -77,6 +77,7 @@ namespace CALDEREN.JSTInterface.DataAccess.Tests
         [InlineData(1, "按款式退货日期计算", "c_myn_oc_s_mchstyle c")]
         [InlineData(1, "按单据退货日期计算", "DATEADD(DAY,c.[DAYS],@date)")]
         [InlineData(0, "按款式退货日期计算", null)]
+        [InlineData(1, "", null)]
         public void Sure_PostsShipment(int backControl, string calcName, string returnDates)
         {
             Server.Answer(Bill(1, 0, Date.Date), Row("date", Date.AddDays(-1)), Row("lockdate", Date.Date),

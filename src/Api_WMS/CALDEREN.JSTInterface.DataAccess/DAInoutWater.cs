@@ -943,6 +943,7 @@ INNER JOIN c_myn_oc_s_mch c ON (a.selltype=c.fh_typename AND a.salestype=c.sales
 WHERE a.id=@id
 ";
             }
+            else { return; }
             sql += @"
 UPDATE A
 SET A.nums_enddate=b.nums_enddate,A.sums_enddate=b.sums_enddate
@@ -1210,7 +1211,7 @@ HAVING SUM(nums)<>0;");
         {
             string sql = string.Format(@"INSERT INTO u_sellstyle(id,code,boxid,style_id,nums,j_cost,j_price,x_price,discount,s_price)
 SELECT dbo.func_newid(),@code,'L00001',b.style_id,SUM(a.cynums),MAX(a.j_cost),
-	MAX(a.x_price),MAX(a.x_price),MAX(a.discount),MAX(a.s_price)
+	MAX(a.j_price),MAX(a.x_price),MAX(a.discount),MAX(a.s_price)
 FROM {0} a,dbo.b_clothing b
 WHERE a.clothing_id=b.id
 GROUP BY b.style_id;", table);
