@@ -12,14 +12,15 @@ namespace CALDEREN.JSTInterface.DataAccess.Tests
         private const string Sku = "GROUP BY D.[id]";
 
         /// <summary>
-        /// A source row is locked with its lock time, a stale lock is aged from that time, and the lock and the
-        /// state update find a row whose io_id is NULL under the 0 the selection gave it.
+        /// The source query (the first command) locks a row with its lock time and ages a stale lock from that time,
+        /// and it and the state updates find a row whose io_id is NULL under the 0 the selection gave it.
         /// </summary>
-        private void AssertLockedByKey(int source, string table, string lockTime, int state)
+        private void AssertLockedByKey(string table, string lockTime, params int[] states)
         {
-            Assert.Contains("DATEDIFF(HOUR,ISNULL(" + lockTime + ",CONVERT(DATETIME,modified)),GETDATE())>1", Server.Commands[source].Text);
-            Assert.Contains("B.io_id=ISNULL(" + table + ".io_id,0))", Server.Commands[source].Text);
-            Assert.EndsWith("WHERE [order_key]=@order_key and ISNULL([io_id],0) = @io_id", Server.Commands[state].Text);
+            Assert.Contains("DATEDIFF(HOUR,ISNULL(" + lockTime + ",CONVERT(DATETIME,modified)),GETDATE())>1", Server.Commands[0].Text);
+            Assert.Contains("B.io_id=ISNULL(" + table + ".io_id,0))", Server.Commands[0].Text);
+            foreach (int state in states)
+                Assert.EndsWith("WHERE [order_key]=@order_key and ISNULL([io_id],0) = @io_id", Server.Commands[state].Text);
         }
 
         [Fact]
@@ -132,7 +133,7 @@ namespace CALDEREN.JSTInterface.DataAccess.Tests
 
             Expect("UPDATE BRILARO_JST_Sell SET issell=10,selldate=GETDATE() WHERE", "A.[order_key]=@order_key", "INSERT INTO [u_sell] ", Style, "INSERT INTO [u_sellstyle] ",
                 Sku, "INSERT INTO [u_sellsub] ", "FROM\n                                    u_sellsub", "UPDATE [u_sell] SET", "UPDATE [dbo].BRILARO_JST_Sell SET ISSell");
-            AssertLockedByKey(0, "BRILARO_JST_Sell", "selldate", 9);
+            AssertLockedByKey("BRILARO_JST_Sell", "selldate", 9);
             Assert.Equal("K1", Param(1, "order_key"));
             Assert.Equal(10, Param(1, "issell"));
             Assert.Equal("INSERT INTO [u_sell] ([bill],[cz_id],[id]) VALUES (@bill,@cz_id,@id)", Server.Commands[2].Text);
@@ -159,7 +160,7 @@ namespace CALDEREN.JSTInterface.DataAccess.Tests
             Expect("UPDATE BRILARO_JST_RetSell SET isout=10,outdate=GETDATE() WHERE", "ISNULL(A.isout, 0)=@isout", "INSERT INTO [u_outindentset] ", Style,
                 "INSERT INTO [u_outindentsetstyle] ", Sku, "INSERT INTO [u_outindentsetsub] ", "u_outindentsetsub\n", "UPDATE [u_outindentset] SET",
                 "UPDATE [dbo].BRILARO_JST_RETSell SET isout", "select * from u_outindentset", "INSERT INTO u_outindentsub");
-            AssertLockedByKey(0, "BRILARO_JST_RetSell", "outdate", 9);
+            AssertLockedByKey("BRILARO_JST_RetSell", "outdate", 9);
             Assert.Contains("a.j_cost,\n\ta.j_price,a.x_price,", Server.Commands[11].Text);
             Assert.Equal(10, Param(1, "isout"));
             Assert.Equal("G1", Param(9, "outgetid"));
@@ -204,9 +205,7 @@ namespace CALDEREN.JSTInterface.DataAccess.Tests
             if (returns)
                 sent.Add("SET isretail =0 WHERE");
             Expect(sent.ToArray());
-            AssertLockedByKey(0, source, "retaildate", 9);
-            if (returns)
-                AssertLockedByKey(0, source, "retaildate", 10);
+            AssertLockedByKey(source, "retaildate", returns ? new[] { 9, 10 } : new[] { 9 });
             Assert.Equal(returns ? "TH1" : "FH1", Param(1, returns ? "u_outset_code" : "u_sell_code"));
             Assert.Equal(returns ? "T1" : "S1", Param(5, returns ? "u_outset_id" : "u_sell_id"));
             Assert.Equal("B1", Param(7, "code"));
