@@ -39,7 +39,7 @@ UPDATE BRILARO_JST_RetSell SET isout=10,outdate=GETDATE() WHERE EXISTS (SELECT T
 SELECT * FROM #JST_RetSell;
 ";
 
-            return ((DbFactory)db).QueryTable(sql);
+            return db.QueryTable(sql);
         }
         // 提取出库单的单据信息
         public DbObject Get_JST_Outindent(DbBase db, object data)
@@ -70,14 +70,14 @@ FROM [dbo].BRILARO_JST_RetSell A
 WHERE A.[order_key]=@order_key and isnull(A.io_id,0)=@io_id AND ISNULL(A.isout, 0)=@isout
                             ";
 
-            return ((DbFactory)db).Single(sql,data);
+            return db.Single(sql,data);
 
         }
 
         // 增加退货出库单
         public void AddGYOutindent(DbBase db, object data)
         {
-            ((DbFactory)db).Insert("u_outindentset", data);
+            db.Insert("u_outindentset", data);
         }
 
         // 查款
@@ -104,13 +104,13 @@ WHERE A.[order_key]=@order_key and isnull(A.io_id,0)=@io_id AND ISNULL(A.isout, 
                     ORDER BY D.style_id
                 ";
 
-            return ((DbFactory)db).Query(sql,data);
+            return db.Query(sql,data);
         }
 
         // 增加单据款式
         public void Add_u_outindentsetstyle(DbBase db, object data)
         {
-            ((DbFactory)db).Insert("u_outindentsetstyle", data);
+            db.Insert("u_outindentsetstyle", data);
         }
 
         // 查SKU
@@ -139,19 +139,19 @@ WHERE A.[order_key]=@order_key and isnull(A.io_id,0)=@io_id AND ISNULL(A.isout, 
                     GROUP BY D.[id]
                     ORDER BY MAX(D.styleid),MAX(D.clothingid) ";
 
-            return ((DbFactory)db).Query(sql,data);
+            return db.Query(sql,data);
         }
 
         // 增加sku明细
         public void Add_u_outindentsetsub(DbBase db, object data)
         {
-            ((DbFactory)db).Insert("u_outindentsetsub",data);
+            db.Insert("u_outindentsetsub",data);
         }
 
         // 提取单据信息
         public DbObject GetOutindentSummany(DbBase db, string code)
         {
-            return ((DbFactory)db).Single(@"
+            return db.Single(@"
                                 SELECT
                                     SUM(nums) AS znums ,
                                     SUM(nums * s_price) AS spsums ,
@@ -171,14 +171,14 @@ WHERE A.[order_key]=@order_key and isnull(A.io_id,0)=@io_id AND ISNULL(A.isout, 
         // 更新单据头
         public void UpdateOutindentSummany(DbBase db, object data, string id)
         {
-            ((DbFactory)db).Update("u_outindentset", data, new { id });
+            db.Update("u_outindentset", data, new { id });
         }
 
         // 更新出库取消等状态
         public void EditOutindentState(DbBase db, object data)
         {
             var cmdtxt = @"UPDATE [dbo].BRILARO_JST_RETSell SET isout =@isout,[outdate]=GETDATE(),[outsetid]=@outsetid,outgetid=@outgetid WHERE [order_key]=@order_key and ISNULL([io_id],0) = @io_id";
-            ((DbFactory)db).Execute(cmdtxt, data);
+            db.Execute(cmdtxt, data);
         }
 
 
@@ -186,7 +186,7 @@ WHERE A.[order_key]=@order_key and isnull(A.io_id,0)=@io_id AND ISNULL(A.isout, 
         public DbObject getOutindentset(DbBase db,string id)
         {
             var cmdtxt = @"select * from u_outindentset where id=@id";
-            return ((DbFactory)db).QueryItem(cmdtxt,new {id=id});
+            return db.QueryItem(cmdtxt,new {id=id});
         }
 
         public void SetOutindentsetSub(DbBase db,string id,string code)
@@ -203,7 +203,7 @@ INSERT INTO u_outindentsub(id,code,style_code,clothing_id,nums,j_cost,j_price,x_
 SELECT dbo.func_newid(),@code,b.id,a.clothing_id,a.nums,a.j_cost,a.j_price,a.x_price,a.discount,a.s_price,a.comment
 FROM u_outindentsetsub a,dbo.b_clothing c,u_outindentstyle b
 WHERE a.code=@id AND b.code=@code AND a.clothing_id=c.id AND c.style_id = b.style_id;";
-            ((DbFactory)db).Execute(cmdtxt,new {id=id,code=code});
+            db.Execute(cmdtxt,new {id=id,code=code});
         }
 
     }

@@ -40,7 +40,7 @@ UPDATE BRILARO_JST_Sell SET issell=10,selldate=GETDATE() WHERE EXISTS (SELECT TO
 SELECT * FROM #JST_Sell;
 ";
 
-            return ((DbFactory)db).QueryTable(sql);
+            return db.QueryTable(sql);
         }
         // 提取单据信息
         public DbObject Get_JST_Sell(DbBase db, object data)
@@ -140,13 +140,13 @@ SELECT * FROM #JST_Sell;
 						 WHERE A.[order_key]=@order_key and isnull(A.io_id,0)=@io_id AND ISNULL(A.issell, 0)=@issell   
                 ";
 
-            return ((DbFactory)db).Single(cmdtxt,data);
+            return db.Single(cmdtxt,data);
         }
 
         // 增加JST销售头
         public void Add_JST_Sell(DbBase db, object data)
         {
-            ((DbFactory)db).Insert("u_sell",data);
+            db.Insert("u_sell",data);
         }
 
         // 查款式
@@ -173,13 +173,13 @@ SELECT * FROM #JST_Sell;
                     ORDER BY D.style_id
                 ";
 
-            return ((DbFactory)db).Query(cmdtxt,data);
+            return db.Query(cmdtxt,data);
         }
 
         // 增加单据款式表
         public void Add_JST_SellStyle(DbBase db, object data)
         {
-            ((DbFactory)db).Insert("u_sellstyle", data);
+            db.Insert("u_sellstyle", data);
         }
 
         // 提取单据sku
@@ -209,13 +209,13 @@ SELECT * FROM #JST_Sell;
                     GROUP BY D.[id]
                     ORDER BY MAX(D.styleid),MAX(D.clothingid) ";
 
-            return ((DbFactory)db).Query(cmdtxt,data);
+            return db.Query(cmdtxt,data);
         }
 
         // 增加销售单sku
         public void Add_JST_SellSub(DbBase db, object data)
         {
-            ((DbFactory)db).Insert("u_sellsub",data);
+            db.Insert("u_sellsub",data);
         }
 
         // 提取单据信息
@@ -232,20 +232,20 @@ SELECT * FROM #JST_Sell;
                                     u_sellsub
                                 WHERE
                                     code = @code ";
-            return ((DbFactory)db).Single(cmdtxt,new { code=code});
+            return db.Single(cmdtxt,new { code=code});
         }
 
         // 更新单据props
         public void Update_JST_Summany(DbBase db,object data,string id)
         {
-            ((DbFactory)db).Update("u_sell", data, new { id = id });
+            db.Update("u_sell", data, new { id = id });
         }
 
         // 更新加工发货是否生成状态
         public void Edit_JST_SellState(DbBase db, object data)
         {
             var cmdtxt = @"UPDATE [dbo].BRILARO_JST_Sell SET ISSell =@ISSell,[selldate]=GETDATE(),[sellid]=@sellid WHERE [order_key]=@order_key and ISNULL([io_id],0) = @io_id";
-            ((DbFactory)db).Execute(cmdtxt, data);
+            db.Execute(cmdtxt, data);
         }
 
     }
