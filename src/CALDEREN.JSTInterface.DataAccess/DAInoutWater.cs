@@ -842,12 +842,11 @@ AND a.code = @id"
         /// <returns></returns>
         public bool checkInventory(DbFactory db, string depot_id, DateTime date)
         {
-            bool rev = false;
             DbObject item = db.QueryItem(@"select CAST(ISNULL(max(set_date),'1900-01-01') AS DATE) as date from 
 view_u_inventory 
 where chk_sure > 0 and depot_id = @depot_id and d_type in(0,1)
 ", new { depot_id = depot_id });
-            if (item.IsEmpty()) { return rev; }
+            if (item.IsEmpty()) { return false; }
             return item.GetDateTime("date").Date >= date.Date;
         }
 
