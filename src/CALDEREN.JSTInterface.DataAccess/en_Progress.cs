@@ -17,7 +17,7 @@ namespace CALDEREN.JSTInterface.DataAccess
             NowStatus = _NowStatus;
             WorkInfo = _WorkInfo;
         }
-        public en_Progress(string _ProgressID, string _AllWork, string _NowWork, int _AllNum, int _NowNum, int _NowStatus, string _WorkInfo,string _F22StyleID,string _JDStyleID,string _OpJson)
+        public en_Progress(string _ProgressID, string _AllWork, string _NowWork, int _AllNum, int _NowNum, int _NowStatus, string _WorkInfo,string _ZhxOrder,string _GYOrder,string _OpJson)
         {
             ProgressID = _ProgressID;
             AllWork = _AllWork;
@@ -26,8 +26,8 @@ namespace CALDEREN.JSTInterface.DataAccess
             NowNum = _NowNum;
             NowStatus = _NowStatus;
             WorkInfo = _WorkInfo;
-            this.ZhxOrder =_F22StyleID;
-            this.GYOrder=_JDStyleID;
+            this.ZhxOrder =_ZhxOrder;
+            this.GYOrder=_GYOrder;
             this.OpJson=_OpJson;
         }
 
