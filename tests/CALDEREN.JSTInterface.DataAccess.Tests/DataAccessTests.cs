@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CALDEREN.JSTInterface.DataAccess.Tests
 {
-    public class JobTests : ServerTest
+    public class DataAccessTests : ServerTest
     {
         private const string Style = "GROUP BY D.style_id";
         private const string Sku = "GROUP BY D.[id]";
